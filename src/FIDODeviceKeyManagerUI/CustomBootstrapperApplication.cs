@@ -43,8 +43,7 @@ namespace FIDODeviceKeyManagerUI
         private void OnWpfApplicationExit(object sender, ExitEventArgs e)
         {
             // Ensure clean exit
-            int exitCode = e.ApplicationExitCode == 0 ? 0 : e.ApplicationExitCode;
-            engine.Quit(exitCode);
+            engine.Quit(e.ApplicationExitCode);
         }
 
         private void OnMainWindowClosed(object sender, EventArgs e)
